@@ -170,10 +170,9 @@ namespace TormeRio {
 
         private void DoSignPdf() {
             try {
-                // This builds a fresh config, so every field other than these three takes its
-                // default before being saved, unlike the Save button, which edits the loaded
-                // config.
-                var cfg = new AppConfig { org_token = txtToken.Text.Trim(), api_url = txtApi.Text.Trim(), portal_url = "https://pdf.signportal.example" };
+                // Like the Save button, this edits the loaded config, so portal_url and the other
+                // saved fields are kept.
+                var cfg = Program.LoadConfig(); cfg.org_token = txtToken.Text.Trim(); cfg.api_url = txtApi.Text.Trim();
                 // The config is saved before signing, so the typed token and API URL persist even
                 // when signing throws.
                 Program.SaveConfig(cfg);

@@ -64,6 +64,7 @@ namespace TormeRio.Tests {
         [Fact]
         public void SignWithoutCertificateRegistersTypedSigner() {
             string api = StartApi("TOKEN-OK");
+            Program.SaveConfig(new AppConfig { portal_url = "http://portal.test" });
             string pdf = WritePdf("contrato.pdf");
             var form = ShowForm(pdf);
             Get<TextBox>(form, "txtToken").Text = "TOKEN-OK";
@@ -85,6 +86,7 @@ namespace TormeRio.Tests {
             Assert.Contains("Codigo Verificador: " + code, manifest);
             Assert.Contains("Titular do Certificado: Maria Souza", manifest);
             Assert.Contains("CPF/CNPJ: 123.456.789-09", manifest);
+            Assert.Equal("http://portal.test", Program.LoadConfig().portal_url);
         }
     }
 }
