@@ -45,8 +45,6 @@ namespace TormeRio.Tests {
 
         protected static string Exe => typeof(Program).Assembly.Location;
 
-        protected static string ConfigJson => File.ReadAllText(Program.ConfigFile);
-
         protected string WritePdf(string name) {
             string path = Path.Combine(Dir, name);
             File.WriteAllText(path, "%PDF-1.4\n% " + Guid.NewGuid() + "\n%%EOF\n");
