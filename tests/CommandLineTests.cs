@@ -37,7 +37,7 @@ namespace TormeRio.Tests {
             string api = StartApi("TOKEN-OK");
             string pdf = WritePdf("nota.pdf");
 
-            var run = RunExe("--sign-file=" + pdf + " --pfx=" + MakePfx() + " --pfx-pass=" + PfxPass + " --token=TOKEN-OK --api=" + api);
+            var run = RunExe("--sign-file=" + pdf + " --pfx=" + Pfx + " --pfx-pass=" + PfxPass + " --token=TOKEN-OK --api=" + api);
 
             Assert.Equal(0, run.code);
             string[] parts = run.stdout.Trim().Split('|');

@@ -19,7 +19,7 @@ namespace TormeRio.Tests {
     // Each test runs in a new temporary working directory, where the program's Windows paths
     // (C:\ProgramData\TormeRio\config.json, ...) land as plain file names under Mono.
     public abstract class TestBase : IDisposable {
-        // An ICP-Brasil style A1 certificate: the CPF follows the name in the CN.
+        // tests/a1.pfx: an ICP-Brasil style A1 certificate, the CPF after the name in the CN.
         protected const string Cn = "FULANO DE TAL:12345678901";
         protected const string PfxPass = "senha";
         protected readonly string Dir = Path.Combine(Path.GetTempPath(), "tormerio-" + Guid.NewGuid().ToString("N"));
@@ -51,18 +51,24 @@ namespace TormeRio.Tests {
             return path;
         }
 
-        protected string MakePfx() {
-            Run("openssl", "req -x509 -newkey rsa:2048 -nodes -days 30 -subj \"/C=BR/O=ICP-Brasil/CN=" + Cn + "\" -keyout k.pem -out c.pem");
-            Run("openssl", "pkcs12 -export -in c.pem -inkey k.pem -out a1.pfx -passout pass:" + PfxPass + " -certpbe PBE-SHA1-3DES -keypbe PBE-SHA1-3DES -macalg sha1");
-            return Path.Combine(Dir, "a1.pfx");
+        // tests/a1.pfx was made once with openssl and kept: Mono fails to import an RSA key
+        // whose private exponent is a byte shorter than the modulus, as about one fresh key
+        // in ten is.
+        protected static string Pfx => Path.Combine(Repo, "tests", "a1.pfx");
+
+        static string Repo {
+            get {
+                var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
+                while (!File.Exists(Path.Combine(dir.FullName, "stubs", "signing_api.py"))) dir = dir.Parent;
+                return dir.FullName;
+            }
         }
 
-        // Puts a new certificate with its key into the current user's store (Mono's); it is
+        // Puts the certificate with its key into the current user's store (Mono's); it is
         // removed again when the test ends.
         protected X509Certificate2 AddToStore() {
-            string pfx = MakePfx();
-            Assert.Equal(0, Run("certmgr", "-add -c -p " + PfxPass + " My " + pfx).code);
-            var cert = new X509Certificate2(pfx, PfxPass);
+            Assert.Equal(0, Run("certmgr", "-add -c -p " + PfxPass + " My \"" + Pfx + "\"").code);
+            var cert = new X509Certificate2(Pfx, PfxPass);
             stored.Add(cert);
             return cert;
         }
@@ -73,9 +79,7 @@ namespace TormeRio.Tests {
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "signing_api.py"))) dir = dir.Parent;
-            api = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(dir.FullName, "stubs", "signing_api.py") + "\" " + port + " " + token) { UseShellExecute = false });
+            api = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "signing_api.py") + "\" " + port + " " + token) { UseShellExecute = false });
             for (int i = 0; i < 100; i++) {
                 try { using (new TcpClient("127.0.0.1", port)) break; } catch (SocketException) { Thread.Sleep(100); }
             }

@@ -35,7 +35,7 @@ namespace TormeRio.Tests {
         [Fact]
         public void LoadPfxRefusesWrongPasswordThenLoads() {
             var form = ShowForm("");
-            Get<TextBox>(form, "txtPfxPath").Text = MakePfx();
+            Get<TextBox>(form, "txtPfxPath").Text = Pfx;
             Get<TextBox>(form, "txtPfxPass").Text = "errada";
 
             Assert.Equal(1, Click(form, "Carregar"));
