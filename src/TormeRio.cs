@@ -257,9 +257,9 @@ namespace TormeRio
                 if (Directory.Exists(InstallDir)) {
                     if (currentExe.StartsWith(InstallDir, StringComparison.OrdinalIgnoreCase)) {
                         // The running executable sits inside InstallDir and cannot be deleted
-                        // while it runs, so a hidden cmd waits 2 seconds and then removes the
-                        // folder after this process has exited.
-                        Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c timeout /t 2 /nobreak >nul & rmdir /s /q \"" + InstallDir + "\"", WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true });
+                        // while it runs, so a hidden PowerShell waits for this process to exit,
+                        // then 2 more seconds, and then removes the folder.
+                        Process.Start(new ProcessStartInfo { FileName = "powershell.exe", Arguments = "-NoProfile -NonInteractive -Command \"Wait-Process -Id " + Process.GetCurrentProcess().Id + " -ErrorAction SilentlyContinue; Start-Sleep -Seconds 2; Remove-Item -LiteralPath '" + InstallDir + "' -Recurse -Force\"", WindowStyle = ProcessWindowStyle.Hidden, CreateNoWindow = true });
                     } else {
                         Directory.Delete(InstallDir, true);
                     }
