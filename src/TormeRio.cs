@@ -51,7 +51,6 @@ namespace TormeRio
 
             bool isCliAction = false;
             string file = "";
-            string p7sToVerify = "";
             string signFile = "";
             string pfxPath = "";
             string pfxPass = "";
