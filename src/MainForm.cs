@@ -83,7 +83,7 @@ namespace TormeRio {
             y += 50;
             // Installed status is checked once at startup, only by the presence of the exe at this
             // fixed path.
-            bool isInstalled = File.Exists(@"C:\Program Files\IxriRa\PDF\TormeRio.exe");
+            bool isInstalled = File.Exists(Program.InstallExe);
             lblSysStatus = new Label { Text = isInstalled ? "Status do Sistema: Instalado em C:\\Program Files\\IxriRa\\PDF (Menu Botão Direito Ativo)" : "Status do Sistema: Executando em modo portátil (não instalado)", ForeColor = isInstalled ? Color.FromArgb(52, 211, 153) : Color.FromArgb(251, 191, 36), Location = new Point(16, y), AutoSize = true };
             Controls.Add(lblSysStatus);
 
@@ -190,9 +190,9 @@ namespace TormeRio {
                 Log("URL Verificação: " + res["verify_url"]);
                 // The verification URL opens in the default browser only when the user answers
                 // Yes.
-                if (MessageBox.Show("Documento assinado!\nCódigo: " + res["verify_code"] + "\n\nDeseja abrir o comprovante online de verificação?", "IxriRa PDF & Sign", MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+                if (MessageBox.Show("Documento assinado!\nCódigo: " + res["verify_code"] + "\n\nDeseja abrir o comprovante online de verificação?", Program.ProductName, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
                     Process.Start(new ProcessStartInfo(res["verify_url"]) { UseShellExecute = true });
-            } catch (Exception ex) { Log("ERRO: " + ex.Message); MessageBox.Show("Erro ao assinar: " + ex.Message, "IxriRa PDF & Sign", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+            } catch (Exception ex) { Log("ERRO: " + ex.Message); MessageBox.Show("Erro ao assinar: " + ex.Message, Program.ProductName, MessageBoxButtons.OK, MessageBoxIcon.Error); }
         }
     }
 }
